@@ -27,6 +27,10 @@ namespace FiskalizujEXE
             // before this call. Otherwise Init fails on a null reference.
             config = Config.Init();
 
+            // Forced on so that the version line and the argument errors below are printed,
+            // because only CmdArgs(args) sets the output flags, and it has not run yet.
+            config.WriteToConsole = true;
+
             if (args.Length == 0)
             {
                 MessageService.GenerateErrorResponse("There is no arguments! Available are: version, invoice, invoice-s, invoice-sum, invoice-c, invoice-b.");
@@ -40,10 +44,6 @@ namespace FiskalizujEXE
                     
                     try
                     {
-                        // Forced on so that the version line is printed, because no CmdArgs(args)
-                        // runs on this path to set the output flags.
-                        config.WriteToConsole = true;
-
                         JsonRpcClient = new JsonRpcClient(config.ServerJsonRpcUrl);
 
                         string funcArgsFuncName = "AutoUpdate.GetVersion";
@@ -155,7 +155,7 @@ namespace FiskalizujEXE
         }
 
         /// <summary>
-        /// The match is exact and case-sensitive. Any other value maps to UNKNOWN, and null throws.
+        /// The match is exact and case-sensitive. Any other value maps to TXT, and null throws.
         /// </summary>
         private static Process.Format getFormat(string value)
         {
@@ -171,13 +171,13 @@ namespace FiskalizujEXE
 
             else
             {
-                return Process.Format.UNKNOWN;
+                return Process.Format.TXT;
             }           
         }
 
         /// <summary>
         /// Callers pass an upper-cased value, for example "test" is turned into "TEST" in CmdArgs
-        /// before it gets here.
+        /// before it gets here. Any other value maps to DEMO.
         /// </summary>
         private static Process.Mode getMode(string value)
         {
@@ -197,39 +197,39 @@ namespace FiskalizujEXE
             }
             else
             {
-                return Process.Mode.UNKNOWN;
+                return Process.Mode.DEMO;
             }
         }
 
         /// <summary>
         /// The values come from the first argument in lower case with dashes removed, for example
         /// "invoice-sum" becomes "invoicesum". Plain "invoice" becomes "invoice", which does not
-        /// match "invoices", so it falls through to UNKNOWN.
+        /// match "invoices", so it falls through to invoice.
         /// </summary>
         private static Process.TypeOfRequest getTypeOfRequest(string value)
         {
             if (value.Equals("invoices"))
             {
-                return Process.TypeOfRequest.INVOICE;
+                return Process.TypeOfRequest.invoices;
             }
 
             else if (value.Equals("invoicesum"))
             {
-                return Process.TypeOfRequest.INVOICE_S;
+                return Process.TypeOfRequest.invoicesum;
             }
 
             else if (value.Equals("invoicec"))
             {
-                return Process.TypeOfRequest.INVOICE_C;
+                return Process.TypeOfRequest.invoicec;
             }
 
             else if (value.Equals("invoiceb"))
             {
-                return Process.TypeOfRequest.INVOICE_B;
+                return Process.TypeOfRequest.invoiceb;
             }
             else
             {
-                return Process.TypeOfRequest.UNKNOWN;
+                return Process.TypeOfRequest.invoice;
             }
         }
     }

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using D3.Client;
-using FiskalizujDll.Process;
+using static FiskalizujDll.Process;
 using Newtonsoft.Json.Linq;
 
 namespace FiskalizujEXE.support
@@ -32,7 +32,7 @@ namespace FiskalizujEXE.support
 
                     text = data.ToString();
                     break;
-                case Format.SSV:
+                case Format.TXT:
                     text = "status;error" + Environment.NewLine;
                     text += "reason;" + reason;
                     if (!string.IsNullOrEmpty(details))
