@@ -24,12 +24,13 @@ namespace D3.Client
         }
 
         /// <summary>
-        /// The cookies of this client for its url, sent with every call.
+        /// The cookies of this client for its url, sent with every call. A cookie that is set is
+        /// kept for the url's host, so that one the server sets under the same name replaces it.
         /// </summary>
         public Cookie this[string name]
         {
             get { return _cookies.GetCookies(_url)[name]; }
-            set { _cookies.Add(_url, value); }
+            set { _cookies.Add(_url, new Cookie(name, value.Value, value.Path) { Expires = value.Expires }); }
         }
 
         public JToken CallSingle(string method, Dictionary<string, object> parameters)

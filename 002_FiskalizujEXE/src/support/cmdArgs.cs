@@ -212,6 +212,7 @@ namespace FiskalizujEXE.support
                 if (p.Split('#')[1].Trim().Equals("true"))
                 {
                     createQr = true;
+                    qrPath = FileManager.CheckAndCreateDirectory(qrPath);
                 }
                 else if (p.Split('#')[1].Trim().Equals("false"))
                 {
