@@ -68,7 +68,7 @@ namespace FiskalizujServer
                     return;
                 }
 
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                Answer(context);
             }
         }
 
