@@ -35,9 +35,10 @@ namespace FiskalizujServer
 
         public static void Main(string[] args)
         {
-            using (new Server(args.Length > 0 ? args[0] : "http://localhost:5080/"))
+            var prefix = args.Length > 0 ? args[0] : "http://localhost:5080/";
+            using (new Server(prefix))
             {
-                Console.WriteLine("Listening on " + (args.Length > 0 ? args[0] : "http://localhost:5080/"));
+                Console.WriteLine("Listening on " + prefix);
                 Thread.Sleep(Timeout.Infinite);
             }
         }
