@@ -7,7 +7,7 @@ namespace FiskalizujTests
 {
     /// <summary>
     /// Runs the built FiskalizujEXE.exe as a user does: under mono with MONO_IOMAP=all, in a scratch
-    /// working folder that also holds its cookie storage.
+    /// working folder that also holds its cookie storage, in a time zone ahead of UTC.
     /// </summary>
     public class Exe
     {
@@ -25,6 +25,8 @@ namespace FiskalizujTests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["XDG_DATA_HOME"] = WorkDir;
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = WorkDir;
+            start.EnvironmentVariables["TZ"] = "Europe/Zagreb";
             using (var process = Process.Start(start))
             {
                 var output = process.StandardOutput.ReadToEnd();

@@ -205,9 +205,9 @@ namespace FiskalizujEXE.support
         }
 
         /// <summary>
-        /// Signs in by challenge and proof using "EnuId:ServiceName" as the username, and builds
-        /// session info from the returned cookie. A failure is reported and does not stop the
-        /// caller.
+        /// Signs in by challenge and proof using "EnuId:ServiceName" as the username, and stores
+        /// session info from the returned cookie as the device cookie in the store at
+        /// AuthCookiePath. A failure is reported and does not stop the caller.
         /// </summary>
         public static void generateCookie()
         {
@@ -240,6 +240,8 @@ namespace FiskalizujEXE.support
                     LastRequest = DateTime.UtcNow,
                     Cookie = Program.JsonRpcClient[SessionCookieName]
                 };
+                Instance = Instance ?? new CookieStore(Program.config.AuthCookiePath);
+                Instance.SetDeviceSessionCookie(info);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using D3.Client;
 using FiskalizujDll;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -169,7 +170,7 @@ namespace FiskalizujEXE.support
 
                 if (Const.FileTypes.Contains(p.Split('#')[1].Trim()))
                 {
-                    fileType = p.Split('#')[1];
+                    fileType = p.Split('#')[1].Trim();
                     // A literal "\n" in the argument becomes a real line break, so several lines
                     // can be passed as one argument.
                     optParam = optParam.Replace("\\n", Environment.NewLine);
@@ -255,8 +256,8 @@ namespace FiskalizujEXE.support
                     // CheckAndCreateDirectory returns "" when it fails, and that case lands here.
                     if (!pathToSTResponse.Equals(""))
                     {
-                        Console.WriteLine(pathToSTResponse);
-                        Console.WriteLine(Program.config.ResponsePath);
+                        Console.Error.WriteLine(pathToSTResponse);
+                        Console.Error.WriteLine(Program.config.ResponsePath);
 
                         // The response file name is fixed, and only the folder comes from the
                         // argument.
@@ -294,7 +295,8 @@ namespace FiskalizujEXE.support
                 // exception is reported by the catch below.
                 if (fileType.Equals("JSON"))
                 {
-                    JObject jsonData = JObject.Parse(optParam);
+                    // Dates stay text, so the zone they name is kept until they are converted below.
+                    JObject jsonData = JObject.Load(new JsonTextReader(new StringReader(optParam)) { DateParseHandling = DateParseHandling.None });
 
                     mode = jsonData.GetValue("Mode").ToString();
                     tipNak = jsonData.GetValue("DepoTipNakDostave").ToString().ToUpper();
@@ -302,12 +304,11 @@ namespace FiskalizujEXE.support
                     operacija = jsonData.GetValue("DepoOperacija").ToString();
                     iznosGot = (double)jsonData.GetValue("DepoIznosGot");
                 }
-
-                if (fileType.Equals("TXT"))
+                else if (fileType.Equals("TXT"))
                 {
-                    // TXT format is one "Key;Value" per line. A line matches when it contains the
-                    // key anywhere in its text.
-                    string[] split = optParam.Split('\n');
+                    // TXT format is one "Key;Value" per line, ended by "\n" or "\r\n". A line
+                    // matches when it contains the key anywhere in its text.
+                    string[] split = optParam.Split('\r', '\n');
 
                     foreach (string s in split)
                     {
@@ -337,6 +338,10 @@ namespace FiskalizujEXE.support
                         }
                     }
                 }
+                else
+                {
+                    throw new Exception("Not valid file type. Valid types are TXT, JSON .");
+                }
             }
             catch (Exception ex)
             {
@@ -355,8 +360,8 @@ namespace FiskalizujEXE.support
 
             JObject accountEvent = new JObject();
             accountEvent.Add("DepoTipNakDostave", tipNak);
-            // The local time is formatted with a literal 'Z' and is not converted to UTC.
-            accountEvent.Add("DepoDatVrijProm", date.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"));
+            // The local time is converted to UTC, which the literal 'Z' names.
+            accountEvent.Add("DepoDatVrijProm", date.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"));
             accountEvent.Add("DepoOperacija", operacija);
             accountEvent.Add("DepoIznosGot", iznosGot);
 
