@@ -197,7 +197,8 @@ namespace FiskalizujDll.Support
 
                 #region Save cookies
                 var cc = client[ClientManagment._cookieName];
-                ClientManagment.WriteCookie(EnuId, cc);
+                if (cc != null)
+                    ClientManagment.WriteCookie(EnuId, cc);
                 #endregion
 
             }

@@ -97,9 +97,9 @@ namespace FiskalizujEXE.support
                 {
                     s.ServerJsonRpcUrl += "/";
                 }
-                // Every slash inside Directory is removed, so "/a/b" becomes "ab", and the
+                // Slashes around Directory are removed, so "/a/b/" becomes "a/b", and the
                 // endpoint ends up as "<domain>/<dir>/json.rpc".
-                s.ServerJsonRpcUrl += Get("Directory", "").Replace("/", "");
+                s.ServerJsonRpcUrl += Get("Directory", "").Trim('/');
 
                 if (!string.IsNullOrEmpty(s.ServerJsonRpcUrl) && !s.ServerJsonRpcUrl.EndsWith("/", StringComparison.Ordinal))
                 {
@@ -142,9 +142,8 @@ namespace FiskalizujEXE.support
             else
             {
                 // Removes the last backslash segment to get the folder part, for example
-                // "C:\r\out.txt" gives "C:\r\". String.Replace removes every occurrence of that
-                // name, not only the last one.
-                string pom = s.ResponsePath.Replace(s.ResponsePath.Split('\\')[(s.ResponsePath.Split('\\')).Length - 1],"");
+                // "C:\r\out.txt" gives "C:\r\".
+                string pom = s.ResponsePath.Substring(0, s.ResponsePath.LastIndexOf('\\') + 1);
                 if (!string.IsNullOrEmpty(pom) && !Directory.Exists(pom))
                 {
                     Console.WriteLine("Given path to response file doesn't exist!");
