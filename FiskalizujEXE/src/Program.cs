@@ -46,12 +46,12 @@ namespace FiskalizujEXE
                     {
                         JsonRpcClient = new JsonRpcClient(config.ServerJsonRpcUrl);
 
-                        string funcArgsFuncName = "AutoUpdate.GetVersion";
-                        JObject funcArgsFuncArgs = new JObject();
+                        string funcName = "AutoUpdate.GetVersion";
+                        JObject funcArgs = new JObject();
 
-                        funcArgsFuncArgs.Add("id", "fiskalizuj");
+                        funcArgs.Add("id", "fiskalizuj");
 
-                        JToken response = MessageService.SendJsonRpcRequest(funcArgsFuncName, funcArgsFuncArgs);
+                        JToken response = MessageService.SendJsonRpcRequest(funcName, funcArgs);
 
                         if (response == null)
                         {

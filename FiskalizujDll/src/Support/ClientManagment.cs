@@ -156,7 +156,7 @@ namespace FiskalizujDll.Support
             }
 
             client = new JsonRpcClient(urlRpc);
-            #region Load Cookie if extis
+            #region Load Cookie if exists
             Cookie AuthCookie = null;
             if (TryLoadCookie(EnuId, urlRpc, out AuthCookie, out var cookiePath))
             {
@@ -202,9 +202,9 @@ namespace FiskalizujDll.Support
                 #endregion
 
             }
-            catch(Exception kq)
+            catch(Exception e)
             {
-                ex = kq;
+                ex = e;
                 return false;
             }
 
@@ -220,10 +220,10 @@ namespace FiskalizujDll.Support
 
             try
             {
-                var result = client.CallSingle(request);
+                client.CallSingle(request);
                 return true;
             }
-            catch (Exception mm)
+            catch (Exception)
             {
                 return false;
             }
@@ -255,10 +255,9 @@ namespace FiskalizujDll.Support
             int num = 0;
             for (int index = username.Length - 1; index >= 0; --index)
                 arr[num++] = username[index];
-            string t = new string(arr);
+            string reversedUsername = new string(arr);
             
-            var s = ClientManagment.ComputeHexSha1Hash(t);            
-            return s;
+            return ClientManagment.ComputeHexSha1Hash(reversedUsername);
         }
     }
 }

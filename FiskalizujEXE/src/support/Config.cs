@@ -143,8 +143,8 @@ namespace FiskalizujEXE.support
             {
                 // Removes the last backslash segment to get the folder part, for example
                 // "C:\r\out.txt" gives "C:\r\".
-                string pom = s.ResponsePath.Substring(0, s.ResponsePath.LastIndexOf('\\') + 1);
-                if (!string.IsNullOrEmpty(pom) && !Directory.Exists(pom))
+                string responseDirectory = s.ResponsePath.Substring(0, s.ResponsePath.LastIndexOf('\\') + 1);
+                if (!string.IsNullOrEmpty(responseDirectory) && !Directory.Exists(responseDirectory))
                 {
                     Console.WriteLine("Given path to response file doesn't exist!");
                     Environment.Exit(-1);

@@ -15,12 +15,12 @@ namespace FiskalizujEXE.support
         public static void GenerateErrorResponse(string reason, string details = null)
         {
             var text = "";
-            Format ff;
+            Format format;
 
-            // If ResponseFormat does not parse, ff stays at the enum default; a format matching no
-            // case leaves text empty, so only what is already in Program.sb is written.
-            Enum.TryParse(Program.config.ResponseFormat ?? "TXT", out ff);
-            switch (ff)
+            // If ResponseFormat does not parse, format stays at the enum default; a format matching
+            // no case leaves text empty, so only what is already in Program.sb is written.
+            Enum.TryParse(Program.config.ResponseFormat ?? "TXT", out format);
+            switch (format)
             {
                 case Format.JSON:
 
@@ -66,14 +66,11 @@ namespace FiskalizujEXE.support
         public static void CreateResponse(string resultBasic = null, bool applyEncoding = false,
             bool overwriteResponseFile = true)
         {
-            string str = null;
-            str = resultBasic;
-
-            if (!string.IsNullOrEmpty(str))
+            if (!string.IsNullOrEmpty(resultBasic))
             {
                 // Output accumulates in the shared Program.sb, so text from earlier calls is
                 // emitted together with this one.
-                Program.sb.Append(str);
+                Program.sb.Append(resultBasic);
             }
 
             if (Program.config.SaveToFile == false)
@@ -162,9 +159,7 @@ namespace FiskalizujEXE.support
             WriteJsonResult(simpleLegacyResultBuilder, jsonRpcRequest);
             try
             {
-                var client = Program.JsonRpcClient;
-                var result = client.CallSingle(jsonRpcRequest);
-                return result;
+                return Program.JsonRpcClient.CallSingle(jsonRpcRequest);
             }
             catch (Exception e)
             {

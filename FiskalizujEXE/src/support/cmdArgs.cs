@@ -189,7 +189,7 @@ namespace FiskalizujEXE.support
             {
                 qrFormat = p.Split('#')[1].Trim().ToUpper();
                 // An unsupported format quietly falls back to PNG and no error is reported.
-                if (!Const.QrFileTypes.Contains(qrFormat.ToUpper()))
+                if (!Const.QrFileTypes.Contains(qrFormat))
                 {
                     qrFormat = "PNG";
                 }
